@@ -309,6 +309,11 @@ public class Icon
     }
 }
 
+public enum Shape
+{
+    Circle, Ring, Square, Diamond, Triangle, Star, Plus, Cross, House, Cave, Stickman, Flag
+}
+
 /// <summary>White shapes with a dark outline, generated with signed distance fields.</summary>
 public static class Icons
 {
