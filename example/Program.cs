@@ -21,6 +21,7 @@ Console.WriteLine($"Lobby: the 2.5x preset wrote {size.text} into the size field
 
 host.World(seed: 1234);
 host.Frames(3);
+Console.WriteLine("Chat: " + host.Chat.messages.Last());
 host.ToggleMap();
 host.Walk(new Vector3(90f, 0f, 40f));
 host.Walk(new Vector3(-60f, 0f, -120f));
