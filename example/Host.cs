@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -229,10 +228,8 @@ public class Host
 
     public string Screen => string.Join("\n", EngineHost.Drawn);
 
-    // The plugin's markers drawn on the map, by the world point they stand on.
-    public List<GameObject> Markers() => Object.FindObjectsOfType<RawImage>()
-        .Where(i => i.name == "ValheimLikeMapsMarker").Select(i => i.gameObject).ToList();
-
-    public GameObject MarkerAt(Vector3 world) =>
-        Markers().FirstOrDefault(m => (ScreenOf(world) - (Vector2)m.transform.position).magnitude < 0.5f);
+    // The plugin's marker drawn on the map at a world point, if any.
+    public GameObject MarkerAt(Vector3 world) => Object.FindObjectsOfType<RawImage>()
+        .Where(i => i.name == "ValheimLikeMapsMarker" && (ScreenOf(world) - (Vector2)i.transform.position).magnitude < 0.5f)
+        .Select(i => i.gameObject).FirstOrDefault();
 }

@@ -186,7 +186,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
 
         public override Transform transform => this;
-        public Transform parent { get => parentField; set => SetParent(value, true); }
+        public Transform parent => parentField;
         public Transform root => parentField == null ? this : parentField.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -317,7 +317,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public override string ToString() => $"({x:0.00}, {y:0.00})";
     }
 
     public struct Vector3
@@ -327,13 +326,11 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public float sqrMagnitude => x * x + y * y + z * z;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Vector4
@@ -383,7 +380,6 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) =>
             new Color32(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
         private static byte To8(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public struct Color32
