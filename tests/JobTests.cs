@@ -79,7 +79,8 @@ public class JobTests
         Host host = World();
         var clouds = (Texture2D)GameObject.Find("ValheimLikeMapsClouds").GetComponent<UnityEngine.UI.RawImage>().texture;
         // The fog texture's pixel under a world point: the world spans the texture, centred.
-        float Alpha(float x, float z) => clouds.GetPixel((int)((x / 964f + 0.5f) * 512), (int)((z / 964f + 0.5f) * 512)).a;
+        const float world = Host.ChunkSize * Host.WorldScale;
+        float Alpha(float x, float z) => clouds.GetPixel((int)((x / world + 0.5f) * clouds.width), (int)((z / world + 0.5f) * clouds.height)).a;
 
         Assert.True(Alpha(150f, 150f) > 0.9f);
         host.Walk(new Vector3(150f, 0f, 150f));
