@@ -519,6 +519,12 @@ namespace UnityEngine
             foreach (KeyCode key in keyEvents) Gui(new Event { type = EventType.KeyDown, keyCode = key }, Live());
             Gui(new Event { type = EventType.Repaint }, Live());
             GUI.EndFrame();
+            ClearInput();
+        }
+
+        // Mouse buttons and keys last one frame.
+        private static void ClearInput()
+        {
             keyEvents.Clear();
             Input.keysDown.Clear();
             Input.buttonsDown.Clear();
@@ -549,10 +555,7 @@ namespace UnityEngine
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             Input.mousePosition = Vector3.zero;
-            keyEvents.Clear();
-            Input.keysDown.Clear();
-            Input.buttonsDown.Clear();
-            Input.buttonsUp.Clear();
+            ClearInput();
             GUI.Reset();
             SceneManagement.SceneManager.LoadScene("");
         }

@@ -91,7 +91,7 @@ namespace UnityEngine
 
         internal static string Field(string text, int maxLength)
         {
-            int id = (nextName ?? "").GetHashCode() | 1;
+            int id = ControlId(nextName);
             nextName = null;
             if (Repaint && typed != null && GUIUtility.keyboardControl == id)
             {
@@ -110,7 +110,10 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void SetNextControlName(string name) => nextName = name;
-        public static void FocusControl(string name) => GUIUtility.keyboardControl = (name ?? "").GetHashCode() | 1;
+        public static void FocusControl(string name) => GUIUtility.keyboardControl = ControlId(name);
+
+        // A named control's keyboard id; never 0, which means no focus.
+        private static int ControlId(string name) => (name ?? "").GetHashCode() | 1;
     }
 
     public static class GUIUtility
