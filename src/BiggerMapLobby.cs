@@ -139,7 +139,8 @@ public class BiggerMapLobby
         sizeRowT.SetParent(lobbyInfo, false);
         sizeRowT.SetSiblingIndex(insertAt);
 
-        // Rows after the stock game mode row, and the wrapper, go into a hidden panel.
+        // Rows after the stock game mode row, but the size row, and the wrapper, go into a hidden
+        // panel.
         GameObject panel = new GameObject("ValheimLikeMaps_BiggerMapRows", typeof(RectTransform));
         panel.transform.SetParent(lobbyInfo, false);
         panel.AddComponent<LayoutElement>().ignoreLayout = true;
@@ -157,7 +158,7 @@ public class BiggerMapLobby
         // Children are collected first because reparenting while iterating by index would shift
         // the remaining siblings.
         var mods = new List<Transform>();
-        for (int i = at; i < sizeRowT.childCount; i++) mods.Add(sizeRowT.GetChild(i));
+        for (int i = at; i < sizeRowT.childCount; i++) if (sizeRowT.GetChild(i) != sizeRow.transform) mods.Add(sizeRowT.GetChild(i));
         foreach (Transform mod in mods) mod.SetParent(panel.transform, false);
         if (sharedParent != null) sharedParent.SetParent(panel.transform, false);
 

@@ -164,7 +164,8 @@ public class ValheimLikeMapsPlugin : BaseUnityPlugin {
         popupEditing = editing;
         popupWorld = editing != null ? editing.pos : world;
         popupName = editing != null ? editing.name : "";
-        popupColor = editing != null ? editing.color : 0;
+        // Clamped as in CreateCustomUi, so an out-of-range saved colour still opens the popup.
+        popupColor = editing != null ? Mathf.Clamp(editing.color, 0, Icons.CustomColors.Length - 1) : 0;
         Vector2 m = Input.mousePosition;
         float s = UiScale;
         // The mouse position is flipped to GUI's top-down y axis and divided by the UI scale, so

@@ -322,6 +322,7 @@ public class JobTests
             .Where(t => t.transform.parent.name.StartsWith("Size_")).ToArray();
         Assert.Equal(new[] { "1x", "1.5x", "2x", "2.5x", "3x", "3.5x", "4x", "4.5x", "5x" }, labels.Select(l => l.text));
         Assert.NotNull(GameObject.Find("Count_Shrines").GetComponentInChildren<TMP_InputField>());
+        Assert.Equal("Settings", GameObject.Find("Setting_Size").transform.parent.name);
 
         GameObject.Find("Size_2.5").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         host.Frames();
