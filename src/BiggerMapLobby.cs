@@ -108,10 +108,10 @@ public class BiggerMapLobby
         LobbySettings lobby = LobbySettings.Instance;
         if (lobby == null) throw new Exception("LobbySettings not found");
         RectTransform lobbyInfo = (RectTransform)lobby.transform;
-        Transform sizeRowT = sizeRow.transform.parent;
+        Transform settingsRows = sizeRow.transform.parent;
         // A wrapper between the settings rows and the lobby panel, if any, moves into the rows panel
         // below; the rows themselves are moved up into the lobby panel.
-        Transform sharedParent = sizeRowT.parent != lobbyInfo ? sizeRowT.parent : null;
+        Transform sharedParent = settingsRows.parent != lobbyInfo ? settingsRows.parent : null;
 
         sizeInput = Field("Setting_Size");
         var counts = new List<KeyValuePair<string, TMP_InputField>>
@@ -128,16 +128,16 @@ public class BiggerMapLobby
         // so its absence aborts the whole organize.
         if (sizeInput == null) throw new Exception("BiggerMap size field not found");
 
-        Transform line = sizeRowT.Find("Line");
-        Transform textSeed = sizeRowT.Find("TextSeed");
+        Transform line = settingsRows.Find("Line");
+        Transform textSeed = settingsRows.Find("TextSeed");
         GameObject stockButton = lobby.difficultySetting != null ? lobby.difficultySetting.settingButton : null;
         if (textSeed == null || stockButton == null) throw new Exception("Lobby templates not found");
 
         // The index is read before any reparenting, so the rows take the wrapper's place, or their
         // own, in the lobby panel.
-        int insertAt = sharedParent != null ? sharedParent.GetSiblingIndex() : sizeRowT.GetSiblingIndex();
-        sizeRowT.SetParent(lobbyInfo, false);
-        sizeRowT.SetSiblingIndex(insertAt);
+        int insertAt = sharedParent != null ? sharedParent.GetSiblingIndex() : settingsRows.GetSiblingIndex();
+        settingsRows.SetParent(lobbyInfo, false);
+        settingsRows.SetSiblingIndex(insertAt);
 
         // Rows after the stock game mode row, but the size row, and the wrapper, go into a hidden
         // panel.
@@ -153,18 +153,18 @@ public class BiggerMapLobby
         panel.transform.localScale = Vector3.zero;
         // The name is matched exactly as it appears in the hierarchy, including its spelling; if
         // it is missing, at equals childCount and no rows are moved.
-        Transform gamemode = sizeRowT.Find("Setting_Gamemdoe (1)");
-        int at = gamemode != null ? gamemode.GetSiblingIndex() + 1 : sizeRowT.childCount;
+        Transform gamemode = settingsRows.Find("Setting_Gamemdoe (1)");
+        int at = gamemode != null ? gamemode.GetSiblingIndex() + 1 : settingsRows.childCount;
         // Children are collected first because reparenting while iterating by index would shift
         // the remaining siblings.
         var mods = new List<Transform>();
-        for (int i = at; i < sizeRowT.childCount; i++) if (sizeRowT.GetChild(i) != sizeRow.transform) mods.Add(sizeRowT.GetChild(i));
+        for (int i = at; i < settingsRows.childCount; i++) if (settingsRows.GetChild(i) != sizeRow.transform) mods.Add(settingsRows.GetChild(i));
         foreach (Transform mod in mods) mod.SetParent(panel.transform, false);
         if (sharedParent != null) sharedParent.SetParent(panel.transform, false);
 
         block = new GameObject("ValheimLikeMaps_IslandSettings", typeof(RectTransform));
         blockRt = (RectTransform)block.transform;
-        blockRt.SetParent(sizeRowT, false);
+        blockRt.SetParent(settingsRows, false);
         VerticalLayoutGroup vl = block.AddComponent<VerticalLayoutGroup>();
         vl.childControlWidth = true; vl.childControlHeight = true; vl.childForceExpandWidth = true;
         vl.childForceExpandHeight = false; vl.spacing = 4f;
@@ -244,19 +244,19 @@ public class BiggerMapLobby
         }
         // Seven counts give four rows, so 4 * 26 + 3 * 4 = 116; with no counts the grid is
         // destroyed rather than added.
-        int rows2 = Mathf.CeilToInt(count / 2f);
-        if (rows2 > 0) Add(countsWrap, rows2 * 26f + (rows2 - 1) * 4f);
+        int countRows = Mathf.CeilToInt(count / 2f);
+        if (countRows > 0) Add(countsWrap, countRows * 26f + (countRows - 1) * 4f);
         else UnityEngine.Object.Destroy(countsWrap);
 
         Add(Label(textSeed, "Set automatically from the island size. Change them if you like.", 0.5f, NoteH, new Color(0.75f, 0.75f, 0.75f)), NoteH);
 
         // Spacing appears between children only, hence children - 1 gaps of 4.
         height += (children - 1) * vl.spacing;
-        LayoutElement el2 = block.AddComponent<LayoutElement>();
-        el2.minHeight = el2.preferredHeight = height; el2.flexibleHeight = 0f;
+        LayoutElement blockElement = block.AddComponent<LayoutElement>();
+        blockElement.minHeight = blockElement.preferredHeight = height; blockElement.flexibleHeight = 0f;
         blockRt.sizeDelta = new Vector2(blockRt.sizeDelta.x, height);
         // The lobby box grows by the block's height plus one row gap of the settings layout.
-        VerticalLayoutGroup panelLayout = sizeRowT.GetComponent<VerticalLayoutGroup>();
+        VerticalLayoutGroup panelLayout = settingsRows.GetComponent<VerticalLayoutGroup>();
         float spacing = panelLayout != null ? panelLayout.spacing : 0f;
         lobbyInfo.anchoredPosition = LobbyBoxPos;
         // The box is rebuilt from fixed base dimensions instead of the current size, so its final

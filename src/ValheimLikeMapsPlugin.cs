@@ -854,9 +854,9 @@ public class ValheimLikeMapsPlugin : BaseUnityPlugin {
         // Trader objects are skipped before the child resource check, so anything hitable under a
         // trader is not listed as a resource.
         if (go.GetComponentInChildren<TraderInteract>(true) != null) return;
-        if (go.GetComponentInChildren<HitableResource>(true) is HitableResource res2 && (res2 is HitableTree || res2 is HitableRock)) {
-            Category cat = ResourceCategory(res2);
-            if (cat != null) Track(Kind.Resource, cat, res2, null);
+        if (go.GetComponentInChildren<HitableResource>(true) is HitableResource childResource && (childResource is HitableTree || childResource is HitableRock)) {
+            Category cat = ResourceCategory(childResource);
+            if (cat != null) Track(Kind.Resource, cat, childResource, null);
         }
     }
 
